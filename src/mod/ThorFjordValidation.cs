@@ -299,7 +299,7 @@ internal sealed class MultiplayerValidation
     {
         if (packet.Action!="contend") ReleaseHeld(); active=packet; activeMutexChest=null; activeMutexLocation=null; localStarted=localDone=requestPending=incremented=false; inventorySettled=false; observedInventoryTotal=-1; incrementDay=Game1.Date.TotalDays; incrementLeaseAcquisitions=0; localWarpTarget=""; localWarpTile=default; localTicks=0;
         controlUpdatedAt=Now; firstBusyAt=null; controlPaused=false; pausedSeconds=0; nextActivity=DateTimeOffset.MinValue; activitySequence=0; lastActivityReason="";
-        hostActivity=Context.IsMainPlayer ? null : new(packet.RunId, save, packet.Step, new() { [hostId]=nonce }); requestPlayer=Game1.player; state="RUNNING"; deadline=Now.AddSeconds(60); WriteReport();
+        hostActivity=Context.IsMainPlayer ? null : new(packet.RunId, save, packet.Step, new Dictionary<long, string> { [hostId]=nonce }); requestPlayer=Game1.player; state="RUNNING"; deadline=Now.AddSeconds(60); WriteReport();
     }
     private void UpdateLocal()
     {
