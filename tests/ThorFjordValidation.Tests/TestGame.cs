@@ -57,11 +57,14 @@ internal sealed class TestGame
             Core.Tick();
     }
 
-    /// <summary>Ticks until the log holds <paramref name="text"/>, failing after a game minute.</summary>
+    /// <summary>Ticks, a few milliseconds apart so that the cutscene driver's pace holds, until the log holds <paramref name="text"/>.</summary>
     public void TickUntil(string text)
     {
         for (int tick = 0; tick < 3600 && !Log.Contains(text); tick++)
+        {
             Core.Tick();
+            Thread.Sleep(5);
+        }
         Assert.True(Log.Contains(text), Log);
     }
 
