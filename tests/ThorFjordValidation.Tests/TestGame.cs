@@ -28,7 +28,7 @@ internal sealed class TestGame
     public static string CopyGameFolder()
     {
         string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "thorfjord-" + Guid.NewGuid().ToString("N"));
-        foreach (string file in Directory.EnumerateFiles(BuiltPath, "*", SearchOption.AllDirectories).Where(file => file.Contains("-v2")))
+        foreach (string file in new[] { "Mods-v2", "ConfigFiles-v2" }.SelectMany(folder => Directory.EnumerateFiles(System.IO.Path.Combine(BuiltPath, folder), "*", SearchOption.AllDirectories)))
         {
             string target = System.IO.Path.Combine(path, System.IO.Path.GetRelativePath(BuiltPath, file));
             Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
