@@ -23,7 +23,6 @@ namespace StardewValley {
     }
 
     public class Friendship {
-        public Friendship(int points = 0) => Points = points;
         public int Points { get; set; }
     }
 
@@ -39,7 +38,7 @@ namespace StardewValley {
 
     public class Buff {
         public const int ENDLESS = -2;
-        public Buff(string id, string? source = null, string? displaySource = null, int duration = -1, object? iconTexture = null, int iconSheetIndex = -1, BuffEffects? effects = null, bool? isDebuff = null, string? displayName = null, string? description = null) {
+        public Buff(string id, string? displayName = null, int duration = -1, BuffEffects? effects = null) {
             this.id = id;
             this.effects = effects ?? new();
         }

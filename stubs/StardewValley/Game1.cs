@@ -54,7 +54,7 @@ namespace StardewValley {
         public static Farm getFarm() => (Farm)getLocationFromName("Farm")!;
         public static IEnumerable<Farmer> getOnlineFarmers() => new[] { MasterPlayer, player }.Distinct();
         public static void warpFarmer(string locationName, int tileX, int tileY, bool flip) {
-            currentLocation = getLocationFromName(locationName);
+            currentLocation = getLocationFromName(locationName)!;
             player.currentLocation = currentLocation;
             player.Position = new Vector2(tileX * 64, tileY * 64);
         }
@@ -82,7 +82,6 @@ namespace StardewValley {
             var horse = new Horse { Name = "Sleipnir", HorseId = horseId, currentLocation = farm, Position = new Vector2(21 * 64, 14 * 64) };
             horse.ownerId.Value = masterPlayerId;
             farm.characters.Add(horse);
-            farm.warps.Add(new Warp { X = 64, Y = 15 });
             currentLocation = house;
             activeClickableMenu = null;
             eventUp = false;

@@ -32,7 +32,6 @@ namespace StardewValley {
     public class Object : Item {
         public const int booksCategory = -102;
         public int Category { get; set; }
-        public Vector2 TileLocation { get; set; }
     }
 
     public static class ItemRegistry {
@@ -59,7 +58,7 @@ namespace StardewValley.Objects {
         public readonly NetField<SpecialChestTypes> specialChestType = new();
         public readonly NetField<string?> globalInventoryId = new();
         public readonly NetFields separateWalletItems = new();
-        public Chest(bool playerChest, Vector2 tileLocation, string itemId = "130") { ItemId = itemId; TypeDefinitionId = "(BC)"; TileLocation = tileLocation; Name = "Chest"; }
+        public Chest(bool playerChest, Vector2 tileLocation, string itemId = "130") { ItemId = itemId; TypeDefinitionId = "(BC)"; Name = "Chest"; }
         public Inventory Items => netItems.Value;
         public string? GlobalInventoryId => globalInventoryId.Value;
         public SpecialChestTypes SpecialChestType => specialChestType.Value;
@@ -71,7 +70,6 @@ namespace StardewValley.GameData.Objects {
     public class ObjectData {
         public string Name = "";
         public int Category;
-        public int Price;
     }
 }
 
@@ -92,11 +90,11 @@ namespace StardewValley {
     public class LocalizedContentManager {
         private readonly Dictionary<string, object> assets = new() {
             ["Data/Objects"] = new Dictionary<string, ObjectData> {
-                ["72"] = new() { Name = "Diamond", Price = 750 },
-                ["176"] = new() { Name = "Egg", Price = 50 },
-                ["388"] = new() { Name = "Wood", Price = 2 },
-                ["390"] = new() { Name = "Stone", Price = 2 },
-                ["472"] = new() { Name = "Parsnip Seeds", Price = 20 },
+                ["72"] = new() { Name = "Diamond" },
+                ["176"] = new() { Name = "Egg" },
+                ["388"] = new() { Name = "Wood" },
+                ["390"] = new() { Name = "Stone" },
+                ["472"] = new() { Name = "Parsnip Seeds" },
                 ["Book_Speed"] = new() { Name = "Way Of The Wind pt. 1", Category = Object.booksCategory },
                 ["Book_Crabbing"] = new() { Name = "The Art O' Crabbing", Category = Object.booksCategory },
                 ["SkillBook_0"] = new() { Name = "Stardew Valley Almanac", Category = Object.booksCategory },

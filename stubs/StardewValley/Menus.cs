@@ -24,19 +24,18 @@ namespace StardewValley.Menus {
     }
 
     public class Response {
-        public Response(string responseKey, string responseText) { this.responseKey = responseKey; this.responseText = responseText; }
-        public string responseKey, responseText;
+        public Response(string responseKey, string responseText) => this.responseKey = responseKey;
+        public string responseKey;
     }
 
     public class DialogueBox : IClickableMenu {
         private readonly Action<Response>? answered;
-        public DialogueBox(string dialogue) => this.dialogue = dialogue;
+        public DialogueBox(string dialogue) { }
         public DialogueBox(string dialogue, Response[] responses, Action<Response>? answered = null) : this(dialogue) {
             this.responses = responses;
             this.answered = answered;
             isQuestion = true;
         }
-        public readonly string dialogue;
         public Response[]? responses;
         public bool isQuestion, transitioning;
         public int selectedResponse = -1;

@@ -18,5 +18,4 @@ public class NetFields : INetSerializable {
 public class NetField<T> : NetFields {
     public NetField(T value = default!) => Value = value;
     public T Value { get; set; }
-    public static implicit operator T(NetField<T> field) => field.Value;
 }
