@@ -23,11 +23,13 @@ public class CraftingFixtureTests
     }
 
     [Fact]
-    public void Crafting_fixtures_are_refused_while_a_run_is_active()
+    public void Crafting_fixtures_and_multiplayer_probes_are_refused_while_a_run_is_active()
     {
         var game = new TestGame();
         game.Run("tf_test all confirm");
         game.Run("tf_test crafting populate");
+        game.Run("tf_test multiplayer confirm");
+        Assert.Contains("Finish or abort tf_test all before starting multiplayer probes.", game.Log);
 
         Assert.Contains("WARN  Thor's Fjord Validation] Finish or abort the active validation run before managing manual crafting fixtures.", game.Log);
         Assert.Empty(Fridge());

@@ -21,6 +21,8 @@ public class MultiplayerTests
         using (farmhand)
         {
             host.Type("tf_test multiplayer confirm");
+            host.Type("tf_test all confirm");
+            host.WaitFor("Finish or abort multiplayer probes before starting tf_test all.");
             farmhand.Type("tf_test multiplayer confirm");
             host.WaitFor("Multiplayer validation failed: System.InvalidOperationException: Missing QuantumFarm multiplayer fixture API.");
             farmhand.WaitFor("ERROR Thor's Fjord Validation] Multiplayer validation failed: System.InvalidOperationException: Missing QuantumFarm");

@@ -46,6 +46,8 @@ public class ValidationRunTests
         Assert.Equal("True", release.GetProperty("Details").GetProperty("ModStorageIsolation").GetString());
         Assert.Equal(before, Backpack());
         Assert.Equal(270, Game1.player.Stamina);
+        Assert.True(game.Log.IndexOf("running 'qol'") < game.Log.IndexOf("running 'logistics'"));
+        Assert.True(game.Log.IndexOf("running 'woods'") < game.Log.IndexOf("running 'release'"));
     }
 
     [Fact]
