@@ -122,7 +122,7 @@ public sealed class SCore {
             }
         }
         monitor.Log($"Loaded {mods.Count} mods:", LogLevel.Info);
-        foreach (var mod in mods)
+        foreach (var mod in mods.OrderBy(mod => mod.Manifest.Name, StringComparer.OrdinalIgnoreCase))
             monitor.Log($"   {mod.Manifest.Name} {mod.Manifest.Version} by {mod.Manifest.Author}", LogLevel.Info);
         foreach (var mod in mods.Where(mod => mod.Instance is not null)) {
             try { mod.Instance!.Entry(mod.Instance.Helper); }
