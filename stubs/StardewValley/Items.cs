@@ -31,7 +31,6 @@ namespace StardewValley {
 
     public class Object : Item {
         public const int booksCategory = -102;
-        public int Category { get; set; }
     }
 
     public static class ItemRegistry {
@@ -39,7 +38,7 @@ namespace StardewValley {
             bool bigCraftable = itemId.StartsWith("(BC)");
             string id = itemId[(itemId.IndexOf(')') + 1)..];
             var item = new Object { ItemId = id, TypeDefinitionId = bigCraftable ? "(BC)" : "(O)", Stack = amount };
-            if (!bigCraftable && DataLoader.Objects(Game1.content).TryGetValue(id, out var data)) { item.Name = data.Name; item.Category = data.Category; }
+            if (!bigCraftable && DataLoader.Objects(Game1.content).TryGetValue(id, out var data)) item.Name = data.Name;
             else if (bigCraftable && DataLoader.BigCraftables(Game1.content).TryGetValue(id, out var big)) item.Name = big.Name;
             return item;
         }
