@@ -36,8 +36,6 @@ internal static class TestPlayerPreparation
             if (!player.friendshipData.TryGetValue(character.Name, out Friendship? friendship))
                 player.friendshipData[character.Name] = friendship = new Friendship();
             friendship.Points = Utility.GetMaximumHeartsForCharacter(character) * NPC.friendshipPointsPerHeartLevel;
-            if (player.friendshipData[character.Name].Points < friendship.Points)
-                failures.Add((horse ? "horse friendship " : "relationship ") + character.Name);
             if (horse)
                 horses++;
             else
@@ -47,8 +45,6 @@ internal static class TestPlayerPreparation
 
         player.health = player.maxHealth;
         player.Stamina = player.MaxStamina;
-        if (player.health < player.maxHealth)
-            failures.Add("health");
         if (player.Stamina < player.MaxStamina)
             failures.Add("stamina");
 
