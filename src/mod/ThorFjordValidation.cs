@@ -81,7 +81,7 @@ internal sealed class MultiplayerValidation
     {
         var sub = args.FirstOrDefault()?.ToLowerInvariant() ?? "status";
         if (sub=="status") { LogStatus(); return; }
-        if (sub=="abort") { Fail("Aborted locally.", "ABORTED"); return; }
+        if (sub=="abort") { if (IsActive) Fail("Aborted locally.", "ABORTED"); else LogStatus(); return; }
         if (sub!="confirm") { this.monitor.Log("On each connected instance, run: tf_test multiplayer confirm. Use a disposable save; probes warp players, place test chests and paired stables, and change fixture inventory.", LogLevel.Warn); return; }
         var consentEventActive = MultiplayerPlayerControl.HasActiveEvent;
         if (!Context.IsWorldReady || Game1.gameMode != Game1.playingGameMode || !Context.IsMultiplayer || Game1.currentLocation is null || ((Game1.activeClickableMenu is not null && !consentEventActive) || (!IsLocalWarpSettled() && !consentEventActive))) { this.monitor.Log("Multiplayer validation requires a loaded co-op save and no open menu. Run the command locally on the host and every connected farmhand.", LogLevel.Warn); return; }

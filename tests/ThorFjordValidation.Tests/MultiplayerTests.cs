@@ -28,6 +28,7 @@ public class MultiplayerTests
             farmhand.WaitFor("ERROR Thor's Fjord Validation] Multiplayer validation failed: System.InvalidOperationException: Missing QuantumFarm");
             farmhand.Type("tf_test multiplayer status");
             farmhand.WaitFor("[multiplayer] FAILED;");
+            farmhand.Type("tf_test multiplayer abort");
         }
         Assert.DoesNotContain("different runtime build", host.Output);
         var reports = Directory.GetFiles(Path.Combine(path, "StardewValley-v2", "Saves"), "multiplayer-*.json", SearchOption.AllDirectories);
