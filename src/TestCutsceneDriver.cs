@@ -133,9 +133,9 @@ internal sealed class TestCutsceneDriver
                     action = this.AdvanceMenu(this.ownedMenu);
                 else if (menu is null && this.ownedMinigame is not null && !TestCutsceneMinigames.TryAdvance(this.ownedMinigame, out action))
                     this.Fail("Unsupported event minigame: " + this.ownedMinigame.GetType().FullName + ".");
-                else if (menu is null && this.ownedMinigame is null && this.owner is Event player && player.playerControlSequence
-                    && ReferenceEquals(player, Game1.currentLocation?.currentEvent)
-                    && !TestCutsceneMinigames.TryAdvancePlayerControl(player, out action))
+                else if (menu is null && this.ownedMinigame is null && this.owner is Event ownedEvent && ownedEvent.playerControlSequence
+                    && ReferenceEquals(ownedEvent, Game1.currentLocation?.currentEvent)
+                    && !TestCutsceneMinigames.TryAdvancePlayerControl(ownedEvent, out action))
                     this.Fail("Unsupported event player-control sequence.");
                 if (action is not null)
                 {
@@ -387,7 +387,7 @@ internal static class TestCutsceneMinigames
         return Math.Abs(current.x - target.X) + Math.Abs(current.y - target.Y) == 1;
     }
 
-    private sealed record WalkState(StardewValley.Farmer Player, GameLocation Location, Point Target, InputStepController Controller)
+    private sealed record WalkState(Farmer Player, GameLocation Location, Point Target, InputStepController Controller)
     {
         internal Vector2 LastPosition { get; set; } = Player.Position;
     }
