@@ -169,21 +169,20 @@ public sealed class ReleaseValidationApi : IThorFjordTestSuite
             );
         string externalStorageRoot = Path.Combine(Constants.GamePath, "ModData-v2");
         string externalPackageRoot = Path.Combine(Constants.GamePath, "Mods-v2");
-        object? archiveMethod = typeof(Constants).Assembly
+        object? directoryIsArchive = typeof(Constants).Assembly
             .GetType("StardewModdingAPI.ModFiles")?
             .GetMethod("IsArchivePath")?
             .Invoke(null, [helper.DirectoryPath]);
-        bool zipPackageIsolation = archiveMethod is true
+        bool zipPackageIsolation = directoryIsArchive is true
             && !Directory.Exists(helper.DirectoryPath)
             && Directory.EnumerateFileSystemEntries(externalPackageRoot)
                 .Where(path => !Path.GetFileName(path).StartsWith('.'))
                 .All(path => File.Exists(path)
                     && Path.GetExtension(path).Equals(".zip", StringComparison.OrdinalIgnoreCase));
-        string? constantsPath = typeof(Constants).GetProperty("ModDataPath")?.GetValue(null) as string;
-        bool usesExpectedModStorage = constantsPath != null
-            && string.Equals(constantsPath, externalStorageRoot, StringComparison.Ordinal);
+        string? modDataPath = typeof(Constants).GetProperty("ModDataPath")?.GetValue(null) as string;
         string storageProbeId = $".storage-validation-{Guid.NewGuid():N}.json";
-        bool modStorageIsolation = usesExpectedModStorage;
+        bool modStorageIsolation = modDataPath != null
+            && string.Equals(modDataPath, externalStorageRoot, StringComparison.Ordinal);
         if (modStorageIsolation)
         {
             try
@@ -213,7 +212,7 @@ public sealed class ReleaseValidationApi : IThorFjordTestSuite
             }
         }
 
-        bool imported = missingRequired.Length == 0
+        bool passed = missingRequired.Length == 0
             && unexpectedThirdParty.Length == 0
             && removedObjects.Length == 0
             && removedRecipes.Length == 0
@@ -225,7 +224,7 @@ public sealed class ReleaseValidationApi : IThorFjordTestSuite
             && modStorageIsolation
             && zipPackageIsolation;
 
-        Dictionary<string, string> result = Result(imported ? "PASSED" : "FAILED");
+        Dictionary<string, string> result = Result(passed ? "PASSED" : "FAILED");
         result["LoadedRuntimeIds"] = string.Join(",", loadedIds);
         result["MissingRequiredIds"] = string.Join(",", missingRequired);
         result["UnexpectedThirdPartyIds"] = string.Join(",", unexpectedThirdParty);
@@ -245,7 +244,7 @@ public sealed class ReleaseValidationApi : IThorFjordTestSuite
             && removedBigCraftables.Length == 0
             && removedMachines.Length == 0
         ).ToString();
-        result["Message"] = imported
+        result["Message"] = passed
             ? "The 2.0 runtime inventory, external config/storage boundaries, and removed-content checks passed."
             : "The final 2.0 inventory, config/storage boundary, or removed-content invariant failed.";
         return result;
