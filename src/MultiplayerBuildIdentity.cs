@@ -16,7 +16,7 @@ internal static class MultiplayerBuildIdentity {
             ?? throw new InvalidOperationException($"Multiplayer build verification requires ModFiles.{name}.");
 
         var isArchive = Method<Func<string, bool>>("IsArchivePath");
-        var enumerateFiles = Method<Func<string, string, SearchOption, System.Collections.Generic.IEnumerable<string>>>("EnumerateFiles");
+        var enumerateFiles = Method<Func<string, string, SearchOption, IEnumerable<string>>>("EnumerateFiles");
         var open = Method<Func<string, Stream>>("OpenRead");
 
         var mods = helper.ModRegistry.GetAll().ToArray();
@@ -36,7 +36,7 @@ internal static class MultiplayerBuildIdentity {
         foreach (var mod in mods)
             MultiplayerBuildDigest.PortablePath(Path.GetRelativePath(archive, Root(mod, "DirectoryPath")));
 
-        var inputs = new System.Collections.Generic.List<MultiplayerBuildDigest.Input>();
+        var inputs = new List<MultiplayerBuildDigest.Input>();
         foreach (var path in enumerateFiles(archive, "*", SearchOption.AllDirectories)) {
             if (!isArchive(path))
                 throw new InvalidOperationException("A non-package path entered the ZIP build inventory.");

@@ -269,7 +269,7 @@ internal sealed class MultiplayerValidation
         var activityReason=Context.IsMainPlayer ? (busy ? "event" : "none") : reason;
         if (now<nextActivity && activityReason==lastActivityReason) return;
         lastActivityReason=activityReason; nextActivity=now.AddSeconds(1); activitySequence++;
-        var notification=new MultiplayerPacket { Kind="activity", SaveId=save, RunId=active.RunId, Step=active.Step, Values=new() { ["reason"]=activityReason, ["sequence"]=activitySequence.ToString(System.Globalization.CultureInfo.InvariantCulture) } };
+        var notification=new MultiplayerPacket { Kind="activity", SaveId=save, RunId=active.RunId, Step=active.Step, Values=new() { ["reason"]=activityReason, ["sequence"]=activitySequence.ToString(CultureInfo.InvariantCulture) } };
         if (Context.IsMainPlayer) foreach ((long player, var value) in readyPeers) { notification.Nonce=value.Nonce; Send(notification, player); }
         else { notification.Nonce=nonce; Send(notification, hostId); }
     }
@@ -533,7 +533,7 @@ internal sealed class MultiplayerValidation
                 throw new InvalidOperationException($"QuantumFarm saved home proof is missing {key} for player {owner}.");
             return value;
         }
-        if (fields is null || !fields.TryGetValue("ownerPlayerId", out var text) || !long.TryParse(text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out var actualOwner) || actualOwner!=owner)
+        if (fields is null || !fields.TryGetValue("ownerPlayerId", out var text) || !long.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var actualOwner) || actualOwner!=owner)
             throw new InvalidOperationException($"QuantumFarm did not prove the saved home owner for player {owner}.");
         var identity=new OwnedHomeIdentity(owner, ReadName("homesteadName"), ReadName("homeName"), ReadName("caveName"));
         if (new[]{identity.Homestead,identity.Home,identity.Cave}.Distinct(StringComparer.Ordinal).Count()!=3) throw new InvalidOperationException($"QuantumFarm aliased the saved home, Homestead or cave for player {owner}.");

@@ -41,7 +41,7 @@ internal sealed partial class ValidationCoordinator
 
     private readonly IModHelper _helper;
     private readonly IMonitor _monitor;
-    private readonly Func<DateTimeOffset> _clock;
+    private readonly Func<DateTimeOffset>? _clock;
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true };
     private readonly Queue<(SuiteRegistration Registration, IThorFjordTestSuite Api)> _pending = new();
     private ValidationReport _report = new();
@@ -67,7 +67,7 @@ internal sealed partial class ValidationCoordinator
     {
         _helper = helper;
         _monitor = monitor;
-        _clock = clock!;
+        _clock = clock;
     }
 
     private DateTimeOffset Now => _clock?.Invoke() ?? DateTimeOffset.UtcNow;
